@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using IDTechSDK;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Security.Tests
+{
+    /// <summary>Test helpers: a reader data file of the test's own, and the demo's form as Program.Main makes it.</summary>
+    static class Reader
+    {
+        public const string Card1 = "5A0847617300000000195F24032812319F2701809F2608A1B2C3D4E5F60718";
+        public const string Card2 = "5A0854133300896040199F2701409F26080123456789ABCDEF";
+
+        /// <summary>Writes the reader's data file (null: no file) and connects the SDK to it over USB.</summary>
+        public static void Use(string extraLines, bool connect = true)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "reader-test.txt");
+            File.Delete(path);
+            if (extraLines != null)
+                File.WriteAllText(path, "firmware=FW-TEST 9.8.7\ndevice_type=KIOSK_III\nserial=SN-T1\ntap_delay_ms=50\n"
+                    + "terminal=9F1A0208405F2A020840\n" + extraLines);
+            Environment.SetEnvironmentVariable("READER_DATA", path);
+            IDTechComm.comm = null;
+            if (connect) IDT_KioskIII.useUSB();
+        }
+
+        public static Form Demo()
+        {
+            IDTechComm.comm = null;
+            var form = new KioskIII_Simple_Demo.Form1();
+            form.Show();
+            return form;
+        }
+
+        public static string Text(this Form form, string name)
+        {
+            return form.Controls[name].Text;
+        }
+
+        public static void Press(this Form form, string name)
+        {
+            ((Button)form.Controls[name]).PerformClick();
+        }
+
+        /// <summary>Pumps the form's messages until the box holds the text, or fails after ten seconds.</summary>
+        public static void WaitFor(this Form form, string box, string text, int count = 1)
+        {
+            DateTime end = DateTime.Now.AddSeconds(10);
+            while (Occurrences(form.Text(box), text) < count && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+            Assert.True(Occurrences(form.Text(box), text) >= count, box + " lacks '" + text + "':\n" + form.Text(box));
+        }
+
+        static int Occurrences(string all, string part)
+        {
+            int n = 0;
+            for (int i = all.IndexOf(part); i >= 0; i = all.IndexOf(part, i + 1)) n++;
+            return n;
+        }
+    }
+}
