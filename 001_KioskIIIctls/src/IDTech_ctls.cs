@@ -48,11 +48,10 @@ namespace KioskIII_ctls
                             count = 6;
                         }
                     }
-                    // The same byte is the status here and the low length byte below, so the copy
-                    // path only runs when that byte is zero.
-                    if (KTS[2 + count] != 0)
+                    // The status byte comes just before the two length bytes.
+                    if (KTS[1 + count] != 0)
                     {
-                        return IDTechSDK.Common.getIDGError(KTS[1], KTS[2 + count]);
+                        return IDTechSDK.Common.getIDGError(KTS[count], KTS[1 + count]);
                     }
                     else
                     {
@@ -68,7 +67,7 @@ namespace KioskIII_ctls
 
         public static IDTechSDK.RETURN_CODE ctls_enableL2Application(bool enable)
         {
-            byte[] p2cmd = new byte[9];
+            byte[] p2cmd = IDTechSDK.Common.grsiP2Command(96, 20, new byte[] { (byte)(enable ? 1 : 0) });
             byte[] result = new byte[100];
             if (p2cmd.Length < 9)
             {
@@ -193,7 +192,7 @@ namespace KioskIII_ctls
                     return IDTechSDK.Common.getIDGError(kts[0], kts[1]);
                 }
             }
-            if (r != IDTechSDK.RETURN_CODE.VP3300_RETURN_CODE_DO_SUCCESS) return r;
+            if (r != IDTechSDK.RETURN_CODE.VP3300_RETURN_CODE_DO_SUCCESS && r != IDTechSDK.RETURN_CODE.VP3300_RETURN_CODE_WAITING_FOR_LISTEN_RESPONSE) return r;
            
             // emvEvent is only set after a successful or waiting start, so later events go to this
             // transaction.
