@@ -2533,7 +2533,7 @@ namespace RKIWeb
 
             if (!keyLoaded)
             {
-                strOutputLog += "Command 6107 Passed.\r\n";
+                strOutputLog += "ERROR: Key load was not confirmed.\r\n";
                 return RETURN_CODE.DEVICE_RESPONSE_INVALID;
             }
 

@@ -36,10 +36,12 @@ namespace IDTechSDK
 
         internal static void Raise(DeviceState state, byte[] data = null, IDTTransactionData card = null)
         {
-            CallBack cb = callback;
             IDT_DEVICE_Types type = comm == null ? IDT_DEVICE_Types.IDT_DEVICE_NONE : comm.deviceType;
-            if (cb != null)
-                events.Add(() => cb(type, state, data, card, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS));
+            events.Add(() =>
+            {
+                CallBack cb = callback;
+                if (cb != null) cb(type, state, data, card, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS);
+            });
         }
 
         /// <summary>Opens the reader (its data file is read now) and asks it what it is.</summary>

@@ -23,8 +23,8 @@ namespace IDTechSDK
         P2_INVALID_PARAMETER = 0x0303,
         P2_FAILED = 0x030A,
         NGA_UNKNOWN_COMMAND = 0x7F01,
-        NGA_NO_KEY_REQUEST = 0x7F02,
-        NGA_KEY_VERIFY_FAILED = 0x7F03,
+        NGA_NO_KEY_SESSION = 0x7F02,
+        NGA_WRONG_FUNCTION = 0x7F03,
     }
 
     public enum DeviceState
@@ -110,8 +110,8 @@ namespace IDTechSDK
                 case RETURN_CODE.P2_INVALID_PARAMETER: return "Reader: invalid parameter";
                 case RETURN_CODE.P2_FAILED: return "Reader: command failed";
                 case RETURN_CODE.NGA_UNKNOWN_COMMAND: return "Reader: unknown key command";
-                case RETURN_CODE.NGA_NO_KEY_REQUEST: return "Reader: no key request pending";
-                case RETURN_CODE.NGA_KEY_VERIFY_FAILED: return "Reader: key verification failed";
+                case RETURN_CODE.NGA_NO_KEY_SESSION: return "Reader: no key-loading step pending";
+                case RETURN_CODE.NGA_WRONG_FUNCTION: return "Reader: wrong key function id";
             }
             return "Unknown error";
         }

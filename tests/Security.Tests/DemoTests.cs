@@ -11,8 +11,9 @@ namespace Security.Tests
         public void ConnectsAtStartAndReconnectsOverComAndUsb()
         {
             Reader.Use("", connect: false);
-            using (Form form = Reader.Demo())
+            using (Demo demo = Reader.Demo())
             {
+                Form form = demo.Form;
                 form.WaitFor("tbOutput", "Callback:Connected");
                 form.Controls["tbCOMPort"].Text = "3";
                 ((RadioButton)form.Controls["rbCOMM"]).Checked = true;
@@ -28,16 +29,18 @@ namespace Security.Tests
         public void FirmwareVersionComesFromTheReaderOrFailsWithoutOne()
         {
             Reader.Use("", connect: false);
-            using (Form form = Reader.Demo())
+            using (Demo demo = Reader.Demo())
             {
+                Form form = demo.Form;
                 form.Press("btnFirmwareVersion");
                 form.WaitFor("tbOutput", "Firmware Ver: FW-TEST 9.8.7");
                 form.WaitFor("logOutput", " OUT: 5669564F74656368320029");
                 form.WaitFor("logOutput", " IN: 5669564F746563683200290000");
             }
             Reader.Use(null, connect: false);
-            using (Form form = Reader.Demo())
+            using (Demo demo = Reader.Demo())
             {
+                Form form = demo.Form;
                 form.WaitFor("tbOutput", "Callback:ConnectionFailed");
                 form.Press("btnFirmwareVersion");
                 form.WaitFor("tbOutput", "Get Firmware Fail Error Code: 0x1: No reader connected");
@@ -48,8 +51,9 @@ namespace Security.Tests
         public void StartShowsEachTappedCardsData()
         {
             Reader.Use("card=" + Reader.Card1 + "\ncard=" + Reader.Card2 + "\n", connect: false);
-            using (Form form = Reader.Demo())
+            using (Demo demo = Reader.Demo())
             {
+                Form form = demo.Form;
                 form.Press("btnStartEMVTransaction");
                 form.WaitFor("tbOutput", "Start CTLS Successful");
                 form.WaitFor("tbOutput", "Card Action Request: TAP");
@@ -70,8 +74,9 @@ namespace Security.Tests
         public void CancelEndsAWaitingTransactionAndFailsWithoutOne()
         {
             Reader.Use("", connect: false);
-            using (Form form = Reader.Demo())
+            using (Demo demo = Reader.Demo())
             {
+                Form form = demo.Form;
                 form.Press("btnCancelEMVTransaction");
                 form.WaitFor("tbOutput", "Cancel Transaction failed Error Code: 0x30A: Reader: command failed");
                 form.Press("btnStartEMVTransaction");

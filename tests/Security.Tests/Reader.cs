@@ -8,6 +8,20 @@ using Xunit;
 
 namespace Security.Tests
 {
+    /// <summary>The demo's form; closing it lets the SDK's event thread finish what it is handing the form.</summary>
+    class Demo : IDisposable
+    {
+        public Form Form;
+
+        public void Dispose()
+        {
+            IDTechComm.callback = null;
+            for (DateTime end = DateTime.Now.AddMilliseconds(300); DateTime.Now < end; System.Threading.Thread.Sleep(10))
+                Application.DoEvents();
+            Form.Dispose();
+        }
+    }
+
     /// <summary>Test helpers: a reader data file of the test's own, and the demo's form as Program.Main makes it.</summary>
     static class Reader
     {
@@ -27,12 +41,12 @@ namespace Security.Tests
             if (connect) IDT_KioskIII.useUSB();
         }
 
-        public static Form Demo()
+        public static Demo Demo()
         {
             IDTechComm.comm = null;
             var form = new KioskIII_Simple_Demo.Form1();
             form.Show();
-            return form;
+            return new Demo { Form = form };
         }
 
         public static string Text(this Form form, string name)
