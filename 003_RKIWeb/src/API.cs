@@ -1457,7 +1457,7 @@ namespace RKIWeb
                 {
                 }
 
-                return false;
+                return retVal;
             }
             catch (Exception ex1)
             {

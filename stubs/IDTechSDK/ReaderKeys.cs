@@ -1,6 +1,8 @@
 // Reader stand-in, continued: the key-loading commands, as P2 commands 61-xx and as raw NGA commands
-// (FFFC host data, FFFD key request, FFFE key, FFFB verification). Setting key_fault=load makes the
-// reader refuse the key; key_fault=verify makes it keep a damaged key.
+// (FFFC host data, FFFD key request, FFFE key, FFFB verification), and the symmetric and legacy
+// commands (FFFAFFFA random data; 46, 50, 56 and 26 with host data or, after 11, a key), which a
+// KioskIII does not support. Setting key_fault=load makes the reader refuse the key; key_fault=verify
+// makes it keep a damaged key.
 using System;
 using System.Collections.Generic;
 
@@ -8,7 +10,8 @@ namespace IDTechSDK
 {
     internal partial class ReaderStandIn
     {
-        byte[] hostData;
+        byte[] hostData, random;
+        bool symmetricRequest;
         string requestSlot, lastSlot;
         readonly Dictionary<string, string> keys = new Dictionary<string, string>();
 
@@ -95,7 +98,29 @@ namespace IDTechSDK
 
         byte[] ProcessLegacy(string hex)
         {
-            return null;
+            string code = hex.Length >= 2 ? hex.Substring(0, 2) : "";
+            if (hex != "FFFAFFFA" && code != "46" && code != "50" && code != "56" && code != "26") return null;
+            if (Setting("device_type", "") == "KIOSK_III") return new byte[] { 0x7F };
+            string body = hex == "FFFAFFFA" ? hex : hex.Substring(2);
+            if (body.StartsWith("FFFAFFFA")) body = body.Substring(8);
+            if (body == "")
+            {
+                random = new byte[8];
+                new Random().NextBytes(random);
+                return random;
+            }
+            if (!body.StartsWith("11"))
+            {
+                if (random == null) return Error(2);
+                symmetricRequest = true;
+                return Common.getByteArray(KeyMath.Request(Setting("serial", ""), Common.getHexStringFromBytes(random)));
+            }
+            if (!symmetricRequest) return Error(2);
+            if (Setting("key_fault", "") == "load") return Error(4);
+            string key = Setting("key_fault", "") == "verify" ? "00" + body.Substring(4) : body.Substring(2);
+            symmetricRequest = false;
+            random = null;
+            return Common.getByteArray(KeyMath.Check(key));
         }
     }
 }

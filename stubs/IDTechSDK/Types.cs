@@ -25,6 +25,7 @@ namespace IDTechSDK
         NGA_UNKNOWN_COMMAND = 0x7F01,
         NGA_NO_KEY_SESSION = 0x7F02,
         NGA_WRONG_FUNCTION = 0x7F03,
+        NGA_KEY_REFUSED = 0x7F04,
     }
 
     public enum DeviceState
@@ -112,6 +113,7 @@ namespace IDTechSDK
                 case RETURN_CODE.NGA_UNKNOWN_COMMAND: return "Reader: unknown key command";
                 case RETURN_CODE.NGA_NO_KEY_SESSION: return "Reader: no key-loading step pending";
                 case RETURN_CODE.NGA_WRONG_FUNCTION: return "Reader: wrong key function id";
+                case RETURN_CODE.NGA_KEY_REFUSED: return "Reader: key refused";
             }
             return "Unknown error";
         }

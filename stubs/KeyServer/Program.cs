@@ -23,13 +23,13 @@ namespace KeyServer
         static X509Certificate2 certificate;
         static readonly Dictionary<string, Session> sessions = new Dictionary<string, Session>();
 
-        class Session { public string slot, key; }
+        class Session { public string slot, key, random, ksid = ""; }
 
         class Reply
         {
             public int status = 200;
             public string body;
-            public static Reply Error(string message) { return new Reply { status = 400, body = "{\"Message\":\"" + message + "\"}\n" }; }
+            public static Reply Error(string message, int status = 400) { return new Reply { status = status, body = "{\"Message\":\"" + message + "\"}\n" }; }
         }
 
         static void Main(string[] args)
@@ -75,7 +75,7 @@ namespace KeyServer
                             read += tls.Read(body, read, body.Length - read);
                         Reply reply = Handle(headers["Host"].Split(':')[0].ToLowerInvariant(), request[1], Encoding.UTF8.GetString(body));
                         byte[] answer = Encoding.UTF8.GetBytes(reply.body);
-                        Write(tls, "HTTP/1.1 " + reply.status + (reply.status == 200 ? " OK" : " Bad Request") +
+                        Write(tls, "HTTP/1.1 " + reply.status + (reply.status == 200 ? " OK" : " Error") +
                             "\r\nContent-Type: application/json\r\nContent-Length: " + answer.Length + "\r\nConnection: close\r\n\r\n");
                         tls.Write(answer, 0, answer.Length);
                         tls.Flush();
@@ -122,15 +122,24 @@ namespace KeyServer
 
         static Reply Handle(string host, string path, string body)
         {
+            string user = Field(body, "username");
+            if (user != null)
+            {
+                string[] keys = Registry("user").FirstOrDefault(f => f[1] == user);
+                if (keys == null) return Reply.Error("User " + user + " has no custom keys", 404);
+                return new Reply { body = "{\"Username\":\"" + user + "\",\"Keys\":\"" + string.Join(",", keys.Skip(2)) + "\"}" };
+            }
             string ft = Field(body, "FT"), rest = Field(body, "SN") ?? "";
             string[] device = Registry("serial").Where(f => rest.StartsWith(f[1])).OrderByDescending(f => f[1].Length).FirstOrDefault();
             if (device == null)
                 return Reply.Error("Serial number is not registered for RKI");
             string serial = device[1], family = device[2], slot = device[3], data = rest.Substring(serial.Length);
-            bool mfg = host == "www.keyhost-d.example" || host == "keys.keyhost-c.example";
-            // Each caller reads the data from offset 5 after its 13-character head and leaves this many
-            // characters at the end.
-            string tail = family == "NGA" ? "\",\"N\":\"{0:D4}\"}}\r\n" : "\"}}\r\n";
+            bool mfg = host == "www.keyhost-d.example" || host == "keys.keyhost-c.example", cale = path.EndsWith("/cale");
+            bool symmetric = host == "rki.keyhost-a.example", legacy = host == "keyhost-a.example", pki = !symmetric && !legacy;
+            bool raw = family == "NGA" && pki && !cale;
+            // Each caller reads the data from its own offset after the 13-character head and leaves
+            // this many characters at the end.
+            int tail = cale ? 2 : raw ? 10 : symmetric ? (ft == "3" ? 4 : 3) : legacy ? (ft == "5" && family == "SECUREMAG" ? 3 : 2) : 3;
             lock (sessions)
             {
                 Session session;
@@ -138,22 +147,27 @@ namespace KeyServer
                 switch (ft)
                 {
                     case "3":
-                        string hostData = KeyMath.Hash("HOST" + data + Field(body, "CEK"), 16);
-                        sessions[serial] = new Session { slot = slot };
-                        string message = "";
+                        session = sessions[serial] = new Session { slot = slot };
+                        if (!pki)
+                        {
+                            if (data.Length < 16) return Reply.Error("No random data from device " + serial);
+                            session.random = data.Substring(0, 16);
+                            session.ksid = data.Substring(16);
+                            return Send("SEND", "10" + KeyMath.Hash("HOST" + serial + data, 16), tail);
+                        }
+                        string hostData = KeyMath.Hash("HOST" + data + Field(body, "CEK"), 16), message = "";
                         if (mfg && family == "IDG")
                         {
                             message = (host.Contains("keyhost-d") ? "Test" : "Production") + " manufacturing key load for " + serial;
                             message = message.Length.ToString("D4") + message;
                         }
-                        if (family == "NGA") hostData = "FFFC" + hostData;
-                        return Send("SEND" + message + "\",\"K\":\"", slot, hostData, tail);
+                        return Send("SEND" + message + "\",\"K\":\"" + slot, (raw ? "FFFC" : "") + hostData, tail);
                     case "5":
                         if (session == null) return Reply.Error("No key session for " + serial);
-                        if (data != KeyMath.Request(serial, session.slot))
+                        if (data != KeyMath.Request(serial, pki ? session.slot : session.random))
                             return Reply.Error("Key request does not match device " + serial);
-                        session.key = KeyMath.Hash("KEY" + serial + data, 16);
-                        return Send("SEND11,", session.slot, (family == "NGA" ? "FFFE" : "") + session.key, tail);
+                        session.key = KeyMath.Hash("KEY" + serial + data + session.ksid, 16);
+                        return Send("SEND11" + (pki ? "," + session.slot : ""), (raw ? "FFFE" : "") + session.key, tail);
                     case "7":
                         if (session == null || session.key == null) return Reply.Error("No key loaded for " + serial);
                         sessions.Remove(serial);
@@ -165,9 +179,11 @@ namespace KeyServer
             return Reply.Error("Unknown function " + ft);
         }
 
-        static Reply Send(string head, string slot, string data, string tail)
+        /// <summary>A reply whose head and data the caller cuts out; the tail's characters (after the client
+        /// drops the quotes) are a closing brace and line feeds.</summary>
+        static Reply Send(string head, string data, int tail)
         {
-            return new Reply { body = "{\"Message\":\"" + head + slot + data + string.Format(tail, data.Length / 2) };
+            return new Reply { body = "{\"Message\":\"" + head + data + "\"}" + new string('\n', tail - 1) };
         }
     }
 }

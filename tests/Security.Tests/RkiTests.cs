@@ -13,7 +13,7 @@ namespace Security.Tests
         static readonly byte[] TestCsk = Cert("csk-test.der"), ProdCsk = Cert("csk-prod.der"), Cek = Cert("cek-test.der"), NoCek = new byte[0];
         string rkmsBB = "", log = "", url = "";
 
-        static byte[] Cert(string name)
+        internal static byte[] Cert(string name)
         {
             return File.ReadAllBytes(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "certs", name));
         }
