@@ -10,7 +10,6 @@ namespace IDTechSDK
         public static bool _forceOnline;
         public static int _timeout;
         public static bool _allowFallback;
-        internal static bool bypassCheck;
         public static IDT_Device SharedController = new IDT_Device();
 
         public static IDT_DEVICE_Types getDeviceType()
@@ -37,9 +36,9 @@ namespace IDTechSDK
             return DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA;
         }
 
+        /// <summary>The stand-in reads every reply directly, so there is no check to bypass.</summary>
         public static bool setbypassCheck(bool bypass, string id)
         {
-            bypassCheck = bypass;
             return true;
         }
 

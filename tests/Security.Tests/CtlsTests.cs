@@ -45,7 +45,7 @@ namespace Security.Tests
         [Fact]
         public void ActivateOnTheDefaultDeviceSetsEmvEventAndDeliversTheCard()
         {
-            Listen("card=" + Reader.Card2 + "\n");
+            Listen("card=" + Reader.Card2 + "\ntap_delay_ms=500\n");
             Assert.Equal(Waiting, IDTech_ctls.ctls_activateTransaction(1, null, false));
             Assert.True(IDTechComm.currentComm("").emvEvent);
             Assert.Equal(EMV_RESULT_CODE.APPROVED_OFFLINE, Next(DeviceState.DEVICE_STATE_TRANS_DATA).emv_resultCode);
