@@ -25,8 +25,6 @@ namespace IDTechSDK
         internal DEVICE_INTERFACE_Types connection;
         internal IDT_DEVICE_Types deviceType;
         internal string serial = "";
-        internal int listenTimeout;
-        internal bool fastEMV;
         bool listening, deliverAlways;
 
         static IDTechComm()
@@ -195,14 +193,14 @@ namespace IDTechSDK
             return comm;
         }
 
+        /// <summary>The reader stand-in runs one kind of transaction, and the reader's own timeout
+        /// ends a transaction's wait, so neither setting changes what the stand-in does.</summary>
         public static void setFastEMV(bool fast, string id)
         {
-            if (comm != null) comm.fastEMV = fast;
         }
 
         public static void setListenTimeout(int milliseconds, string id)
         {
-            if (comm != null) comm.listenTimeout = milliseconds;
         }
 
         public static void setListenTimeoutKIII(int milliseconds)

@@ -82,11 +82,16 @@ namespace IDTechSDK
         {
             if (requestSlot == null || key.Length == 0) return Error(2);
             if (Setting("key_fault", "") == "load") return new byte[] { 1 };
-            if (Setting("key_fault", "") == "verify") key = "00" + key.Substring(2);
-            keys[requestSlot] = key;
+            keys[requestSlot] = Kept(key);
             lastSlot = requestSlot;
             requestSlot = null;
             return new byte[] { 0 };
+        }
+
+        /// <summary>The key as the reader keeps it: with key_fault=verify its first byte is damaged.</summary>
+        string Kept(string key)
+        {
+            return Setting("key_fault", "") == "verify" ? "00" + key.Substring(2) : key;
         }
 
         byte[] Verify(string slot)
@@ -117,10 +122,9 @@ namespace IDTechSDK
             }
             if (!symmetricRequest) return Error(2);
             if (Setting("key_fault", "") == "load") return Error(4);
-            string key = Setting("key_fault", "") == "verify" ? "00" + body.Substring(4) : body.Substring(2);
             symmetricRequest = false;
             random = null;
-            return Common.getByteArray(KeyMath.Check(key));
+            return Common.getByteArray(KeyMath.Check(Kept(body.Substring(2))));
         }
     }
 }
