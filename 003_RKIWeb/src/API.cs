@@ -1451,10 +1451,13 @@ namespace RKIWeb
                 try
                 {
                     rv = ProcessRKI_LegacyAPI(isTest, postData, ref postResponse);
-                    retVal = rv;
+                    retVal = rv && postResponse.Substring(9, 4) == "PASS";
+                    if (!retVal)
+                        strOutputLog = strOutputLog + postResponse;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    strOutputLog = strOutputLog + ex.Message.ToString();
                 }
 
                 return retVal;
@@ -1524,7 +1527,7 @@ namespace RKIWeb
                 {
                     strOutputLog = strOutputLog + postResponse + "\r\n";
                     strOutputLog = strOutputLog + "ERROR: Did not receive the correct response 'SEND'";
-                    return retVal;
+                    return false;
                 }
 
                 strOutputLog = strOutputLog + "Server uploadFirstPartSend\r\n";
@@ -2576,16 +2579,16 @@ namespace RKIWeb
             postData = "{\"FT\":\"7\",\"SN\":\"" + serialnum + stringData2;
 
             rv = ProcessRKI(isTest, isMfg, postData, ref postResponse);
+            if (!rv)
+            {
+                strOutputLog += postResponse;
+                return RETURN_CODE.COMMAND_FAILED;
+            }
             testStr = postResponse.Substring(9, 4);
             if (testStr != "PASS")
             {
                 strOutputLog += postResponse + "\r\n";
                 strOutputLog += "ERROR: Did not receive the correct response 'PASS'";
-                return RETURN_CODE.COMMAND_FAILED;
-            }
-            if (!rv)
-            {
-                strOutputLog += postResponse;
                 return RETURN_CODE.COMMAND_FAILED;
             }
 
@@ -2615,16 +2618,16 @@ namespace RKIWeb
             strOutputLog += "CEK: " + stringCEK + "\r\n";
 
             bool rv = ProcessRKI(isTest, isMfg, postData, ref postResponse);
+            if (!rv)
+            {
+                strOutputLog += postResponse;
+                return RETURN_CODE.COMMAND_FAILED;
+            }
             string testStr = postResponse.Substring(9, 4);
             if (testStr != "SEND")
             {
                 strOutputLog += postResponse.Substring(12, postResponse.Length - 15) + "\r\n";
                 strOutputLog += "ERROR: Did not receive the correct response 'SEND'";
-                return RETURN_CODE.COMMAND_FAILED;
-            }
-            if (!rv)
-            {
-                strOutputLog += postResponse;
                 return RETURN_CODE.COMMAND_FAILED;
             }
 
@@ -2686,16 +2689,16 @@ namespace RKIWeb
             stringData = Common.getHexStringFromBytes(recvData).ToUpper();
             postData = "{\"FT\":\"5\",\"SN\":\"" + serialnum + stringData;
             rv = ProcessRKI(isTest, isMfg, postData, ref postResponse);
+            if (!rv)
+            {
+                strOutputLog += postResponse;
+                return RETURN_CODE.COMMAND_FAILED;
+            }
             testStr = postResponse.Substring(9, 6);
             if (testStr != "SEND11")
             {
                 strOutputLog += postResponse + "\r\n";
                 strOutputLog += "ERROR: Did not receive the correct response 'SEND11'";
-                return RETURN_CODE.COMMAND_FAILED;
-            }
-            if (!rv)
-            {
-                strOutputLog += postResponse;
                 return RETURN_CODE.COMMAND_FAILED;
             }
 
@@ -2743,15 +2746,15 @@ namespace RKIWeb
             stringData = Common.getHexStringFromBytes(recvData).ToUpper();
             postData = "{\"FT\":\"7\",\"SN\":\"" + serialnum + stringData;
             rv = ProcessRKI(isTest, isMfg, postData, ref postResponse);
+            if (!rv)
+            {
+                strOutputLog += postResponse;
+                return RETURN_CODE.COMMAND_FAILED;
+            }
             testStr = postResponse.Substring(9, 4);
             if (testStr != "PASS")
             {
                 strOutputLog += "ERROR: Did not receive the correct response 'PASS'";
-                return RETURN_CODE.COMMAND_FAILED;
-            }
-            if (!rv)
-            {
-                strOutputLog += postResponse;
                 return RETURN_CODE.COMMAND_FAILED;
             }
 

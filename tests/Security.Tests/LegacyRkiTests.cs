@@ -72,6 +72,8 @@ namespace Security.Tests
             log = "";
             Assert.True(API.ProcessRKILegacySecureMags(true, "SMAG0001", "4B534944", ref log), log);
             Assert.Contains("Key Loading with RKI was Complete", log);
+            RkiTests.AnswerOnce("200 OK", "{\"Message\":\"BUSY\"}", () => Assert.False(API.ProcessRKILegacySecureMag(true, "SMAG0001", ref log)));
+            Assert.Contains("ERROR: Did not receive the correct response 'SEND'", log);
         }
 
         [Fact]

@@ -1,4 +1,11 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
 using IDTechSDK;
 using RKIWeb;
 using Xunit;
@@ -91,6 +98,53 @@ namespace Security.Tests
             Assert.False(API.ProcessRKIPKI(NGA, "SPRO0001", TestCsk, ref rkmsBB, ref log));
             Assert.Contains("ERROR: Key load was not confirmed.", log);
             Assert.DoesNotContain("Command 6107 Passed.", log);
+        }
+
+        [Fact]
+        public void ShortErrorBodyFromTheServerFailsTheInjection()
+        {
+            Use("SPECTRUM_PRO", "SPRO0001");
+            AnswerOnce("503 Service Unavailable", "Busy", () => Assert.False(API.ProcessRKIMFG2(NGA, "SPRO0001", TestCsk, Cek, ref rkmsBB, ref log)));
+            Assert.EndsWith("Busy", log);
+        }
+
+        /// <summary>Makes the call through a proxy and key host of the test's own, with the key server stand-in's
+        /// certificate, that answers one request with this status and body.</summary>
+        internal static void AnswerOnce(string status, string body, Action call)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var certificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/KeyServer/certs/server.p12"), "keyserver");
+            new Thread(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (var tls = new SslStream(client.GetStream()))
+                {
+                    listener.Stop();
+                    var connect = new StringBuilder();
+                    while (!connect.ToString().EndsWith("\r\n\r\n")) connect.Append((char)client.GetStream().ReadByte());
+                    byte[] established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+                    client.GetStream().Write(established, 0, established.Length);
+                    tls.AuthenticateAsServer(certificate);
+                    var request = new StreamReader(tls);
+                    int length = 0;
+                    for (string line = request.ReadLine(); line != ""; line = request.ReadLine())
+                        if (line.StartsWith("Content-Length:")) length = int.Parse(line.Substring(15));
+                    request.Read(new char[length], 0, length);
+                    byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n" + body);
+                    tls.Write(answer, 0, answer.Length);
+                }
+            }) { IsBackground = true }.Start();
+            IWebProxy keyServer = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+            try
+            {
+                call();
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = keyServer;
+            }
         }
 
         [Fact]
