@@ -30,17 +30,20 @@ namespace KioskIII_Simple_Demo
         /// <summary>
         /// rbCOMM has no handler of its own. Selecting it unchecks rbUSB, which raises this event
         /// and takes the serial branch. The port number is read only at that moment, so editing
-        /// tbCOMPort later has no effect until the radio buttons are toggled again. tbCOMPort must
-        /// hold an integer, or Convert.ToInt32 throws FormatException.
+        /// tbCOMPort later has no effect until the radio buttons are toggled again. A port that is
+        /// not an integer is reported in tbOutput and no connection is made.
         /// </summary>
         private void rbUSB_CheckedChanged(object sender, EventArgs e)
         {
+            int port;
             if (rbUSB.Checked == true)
             {
                 IDT_KioskIII.useUSB();
             }
+            else if (int.TryParse(tbCOMPort.Text, out port))
+                IDT_KioskIII.useSerialPort(port);
             else
-                IDT_KioskIII.useSerialPort(Convert.ToInt32(tbCOMPort.Text));
+                tbOutput.AppendText("Invalid COM port: " + tbCOMPort.Text + "\r\n");
         }
         private void btnFirmwareVersion_Click(object sender, EventArgs e)
         {
