@@ -1,11 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using Microsoft.Win32;
-using System.Security.Cryptography;
-using System.IO.Ports;
-using System.Net.Sockets;
-using System.Collections.Concurrent;
 
 
 namespace KioskIII_ctls
@@ -18,47 +12,46 @@ namespace KioskIII_ctls
         /// </summary>
         public static IDTechSDK.RETURN_CODE ctls_retrieveTerminalData(ref byte[] tlv)
         {
-            byte[] KTS = new byte[300];
-            byte[] p2cmd = new byte[100];
-            p2cmd = IDTechSDK.Common.grsiP2Command(196, 2);
+            byte[] result = new byte[300];
+            byte[] p2cmd = IDTechSDK.Common.grsiP2Command(196, 2);
             if (p2cmd.Length < 4)
             {
                 return IDTechSDK.RETURN_CODE.VP3300_RETURN_CODE_ERR_INVALIDARGUMENT;
             }
             else
             {
-                IDTechSDK.RETURN_CODE r = IDTechSDK.IDTechComm.sendCommand(p2cmd, ref KTS, false, "");
+                IDTechSDK.RETURN_CODE r = IDTechSDK.IDTechComm.sendCommand(p2cmd, ref result, false, "");
                 if (r != IDTechSDK.RETURN_CODE.VP3300_RETURN_CODE_DO_SUCCESS)
                 {
                     return r;
                 }
-                if (KTS.Length == 2 && KTS[0] == 0)
+                if (result.Length == 2 && result[0] == 0)
                 {
                     return IDTechSDK.RETURN_CODE.VP3300_RETURN_CODE_CMD_NOT_AVAILABLE;
                 }
                 else
                 {
                     int count = 0;
-                    if (KTS.Length >= 8)
+                    if (result.Length >= 8)
                     {
                         // A byte of 8 or 32 at index 6 shifts the status and length fields six
                         // bytes further on; every index below adds this offset.
-                        if (KTS[6] == 8 || KTS[6] == 32)
+                        if (result[6] == 8 || result[6] == 32)
                         {
                             count = 6;
                         }
                     }
                     // The status byte comes just before the two length bytes.
-                    if (KTS[1 + count] != 0)
+                    if (result[1 + count] != 0)
                     {
-                        return IDTechSDK.Common.getIDGError(KTS[count], KTS[1 + count]);
+                        return IDTechSDK.Common.getIDGError(result[count], result[1 + count]);
                     }
                     else
                     {
                         // Length is little-endian, low byte first: 0x10 then 0x01 gives 16 + 1*256
                         // = 272 bytes, copied from offset 4 (or 10 when shifted).
-                        tlv = new byte[(KTS[2 + count] + ((KTS[3 + count]) * 256))];
-                        Array.Copy(KTS, (4 + count), tlv, 0, tlv.Length);
+                        tlv = new byte[result[2 + count] + result[3 + count] * 256];
+                        Array.Copy(result, 4 + count, tlv, 0, tlv.Length);
                         return r;
                     }
                 }
@@ -124,8 +117,8 @@ namespace KioskIII_ctls
             }
             IDTechSDK.IDTechComm.setFastEMV(isFastEMV, "");
             IDTechSDK.IDTechComm comm = IDTechSDK.IDTechComm.currentComm("");
-            byte[] kts = new byte[300];
-            byte[] p2cmd = new byte[100];
+            byte[] result = new byte[300];
+            byte[] p2cmd;
             bool checkForAck = false;
             // The listen window is one second shorter than the device timeout: 30 gives 29000 ms.
             // A timeout of 0 gives -1000.
@@ -135,32 +128,25 @@ namespace KioskIII_ctls
             // handling sees this transaction's settings.
             IDTechSDK.IDT_Device._forceOnline = forceOnline;
             IDTechSDK.IDT_Device._timeout = timeout;
-            bool alwaysSend = IDTechSDK.IDT_Device._allowFallback;
 
-            byte kst = Convert.ToByte(timeout);
-            string hexTimeout = kst.ToString("X2");
-
-            string nums = IDTechSDK.Common.getDataLength(timeout + 1);
             if (tags == null) tags = new byte[0];
 
             Dictionary<string, string> tlv = IDTechSDK.Common.processTLVUnencrypted(tags, true);
-            char Value = (char)0x02;
 
             IDTechSDK.IDTechComm c = IDTechSDK.Profile.getComm(IDTechSDK.IDT_Device.getDeviceType(), IDTechSDK.IDT_Device.getConnectionType(), "");
             if (c != null)
             {
                 // Burst and poll modes are switched off with the check bypassed, so the activate
                 // reply is read directly. Their return codes are not checked.
-                if (c.burstMode == true)
+                if (c.burstMode)
                 {
-                    bool b;
-                    b = IDTechSDK.IDT_Device.setbypassCheck(true, "");
-                    IDTechSDK.RETURN_CODE code1 = IDTechSDK.IDT_Device.SharedController.device_setBurstMode((byte)0x00);
+                    IDTechSDK.IDT_Device.setbypassCheck(true, "");
+                    IDTechSDK.IDT_Device.SharedController.device_setBurstMode(0x00);
                 }
-                if (c.autoPoll == true)
+                if (c.autoPoll)
                 {
-                    bool b = IDTechSDK.IDT_Device.setbypassCheck(true, "");
-                    IDTechSDK.RETURN_CODE rc = IDTechSDK.IDT_Device.SharedController.device_setPollMode((byte)0x00);
+                    IDTechSDK.IDT_Device.setbypassCheck(true, "");
+                    IDTechSDK.IDT_Device.SharedController.device_setPollMode(0x00);
                 }
             }
 
@@ -174,22 +160,22 @@ namespace KioskIII_ctls
                 return IDTechSDK.RETURN_CODE.VP3300_RETURN_CODE_ERR_INVALIDARGUMENT;
             }
 
-            r = IDTechSDK.IDTechComm.sendCommand(p2cmd, ref kts, checkForAck, 0, "");
+            r = IDTechSDK.IDTechComm.sendCommand(p2cmd, ref result, checkForAck, 0, "");
 
             // -3 from the send counts as waiting for the card tap, not as a failure, and goes on
             // to set emvEvent.
-            if ((int)r == -3) r = (IDTechSDK.RETURN_CODE)(IDTechSDK.RETURN_CODE.VP3300_RETURN_CODE_WAITING_FOR_LISTEN_RESPONSE);
-            else if (kts.Length > 3 && kts[2] != 0 && kts[3] == 0xFD)
+            if ((int)r == -3) r = IDTechSDK.RETURN_CODE.VP3300_RETURN_CODE_WAITING_FOR_LISTEN_RESPONSE;
+            else if (result.Length > 3 && result[2] != 0 && result[3] == 0xFD)
             {
                 IDTechSDK.IDTechComm.cancelWaitForAdditionalData("");
-                return IDTechSDK.Common.getIDGError(kts[0], kts[1]);
+                return IDTechSDK.Common.getIDGError(result[0], result[1]);
             }
-            else if (kts.Length > 3 && kts[2] != 0)
+            else if (result.Length > 3 && result[2] != 0)
             {
-                if (kts[3] == (Byte)0xFC || kts[3] == 0xFE)
+                if (result[3] == 0xFC || result[3] == 0xFE)
                 {
                     IDTechSDK.IDTechComm.cancelWaitForAdditionalData("");
-                    return IDTechSDK.Common.getIDGError(kts[0], kts[1]);
+                    return IDTechSDK.Common.getIDGError(result[0], result[1]);
                 }
             }
             if (r != IDTechSDK.RETURN_CODE.VP3300_RETURN_CODE_DO_SUCCESS && r != IDTechSDK.RETURN_CODE.VP3300_RETURN_CODE_WAITING_FOR_LISTEN_RESPONSE) return r;
@@ -203,8 +189,8 @@ namespace KioskIII_ctls
 
         public static IDTechSDK.RETURN_CODE ctls_activateTransactionKIII(int timeout, byte[] tags, bool forceOnline)
         {
-            byte[] kts = new byte[300];
-            byte[] p2cmd = new byte[100];
+            byte[] result = new byte[300];
+            byte[] p2cmd;
             bool checkForAck = false;
 
             // The caller's timeout is ignored here; this path always uses 30 seconds, sent as
@@ -212,10 +198,6 @@ namespace KioskIII_ctls
             timeout = 30;
             IDTechSDK.IDTechComm.setListenTimeoutKIII(timeout * 1000);
 
-            byte kst = (byte)(timeout + 1);
-            string hexTimeout = kst.ToString("X2");
-
-            string nums = IDTechSDK.Common.getDataLength(timeout + 1);
             if (tags == null)
             {
                 tags = new byte[0];
@@ -226,15 +208,15 @@ namespace KioskIII_ctls
             IDTechSDK.IDTechComm c = IDTechSDK.Profile.KioskIIIComm;
             if (c != null)
             {
-                if (c.burstMode == true)
+                if (c.burstMode)
                 {
-                    bool b = IDTechSDK.IDT_Device.setbypassCheck(true, "");
-                    IDTechSDK.RETURN_CODE code1 = IDTechSDK.IDT_Device.SharedController.device_setBurstMode((byte)0x00);
+                    IDTechSDK.IDT_Device.setbypassCheck(true, "");
+                    IDTechSDK.IDT_Device.SharedController.device_setBurstMode(0x00);
                 }
-                if (c.autoPoll == true)
+                if (c.autoPoll)
                 {
-                    bool b = IDTechSDK.IDT_Device.setbypassCheck(true, "");
-                    IDTechSDK.RETURN_CODE rc = IDTechSDK.IDT_Device.SharedController.device_setPollMode((byte)0x00);
+                    IDTechSDK.IDT_Device.setbypassCheck(true, "");
+                    IDTechSDK.IDT_Device.SharedController.device_setPollMode(0x00);
                 }
             }
 
@@ -249,20 +231,20 @@ namespace KioskIII_ctls
             // The USB bus is reset right before the send, after the listener is armed and the
             // command is built.
             IDTechSDK.IDTechComm.forceResetUSBBusKIII();
-            r = IDTechSDK.IDTechComm.sendCommandKIII(p2cmd, ref kts, checkForAck, 0);
+            r = IDTechSDK.IDTechComm.sendCommandKIII(p2cmd, ref result, checkForAck, 0);
 
-            if ((int)r == -3) r = (IDTechSDK.RETURN_CODE)(IDTechSDK.RETURN_CODE.VP3300_RETURN_CODE_WAITING_FOR_LISTEN_RESPONSE);
-            else if (kts.Length > 3 && kts[2] != 0 && kts[3] == 0xFD)
+            if ((int)r == -3) r = IDTechSDK.RETURN_CODE.VP3300_RETURN_CODE_WAITING_FOR_LISTEN_RESPONSE;
+            else if (result.Length > 3 && result[2] != 0 && result[3] == 0xFD)
             {
                 IDTechSDK.IDTechComm.cancelWaitForAdditionalDataKIII();
-                return IDTechSDK.Common.getIDGError(kts[0], kts[1]);
+                return IDTechSDK.Common.getIDGError(result[0], result[1]);
             }
-            else if (kts.Length > 3 && kts[2] != 0)
+            else if (result.Length > 3 && result[2] != 0)
             {
-                if (kts[3] == (Byte)0xFC || kts[3] == 0xFE)
+                if (result[3] == 0xFC || result[3] == 0xFE)
                 {
                     IDTechSDK.IDTechComm.cancelWaitForAdditionalDataKIII();
-                    return IDTechSDK.Common.getIDGError(kts[0], kts[1]);
+                    return IDTechSDK.Common.getIDGError(result[0], result[1]);
                 }
             }
 

@@ -69,12 +69,6 @@ namespace IDTechSDK
             return getByteArray(hex.ToString());
         }
 
-        /// <summary>The two-byte length field, as hex, of a command with this many data bytes.</summary>
-        public static string getDataLength(int length)
-        {
-            return length.ToString("X4");
-        }
-
         public static byte[] grsiP2Command(int command, int subCommand, byte[] data = null)
         {
             if (data == null) data = new byte[0];

@@ -9,7 +9,6 @@ namespace IDTechSDK
     {
         public static bool _forceOnline;
         public static int _timeout;
-        public static bool _allowFallback;
         public static IDT_Device SharedController = new IDT_Device();
 
         public static IDT_DEVICE_Types getDeviceType()
