@@ -36,7 +36,7 @@ namespace KioskIII_Simple_Demo
         private void rbUSB_CheckedChanged(object sender, EventArgs e)
         {
             int port;
-            if (rbUSB.Checked == true)
+            if (rbUSB.Checked)
             {
                 IDT_KioskIII.useUSB();
             }
@@ -48,7 +48,6 @@ namespace KioskIII_Simple_Demo
         private void btnFirmwareVersion_Click(object sender, EventArgs e)
         {
             string firmware_version = "";
-            byte[] dyDynamicKey_len = new byte[] { };
             RETURN_CODE rt = IDT_KioskIII.SharedController.device_getFirmwareVersion(ref firmware_version);
             if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
@@ -107,38 +106,38 @@ namespace KioskIII_Simple_Demo
             IDTTransactionData cardData, EMV_Callback emvCallback, RETURN_CODE transactionResultCode)
         {
             //debug text
-            switch ((int)state)
+            switch (state)
             {
-                case (int)DeviceState.DEVICE_STATE_TO_CONNECT:
+                case DeviceState.DEVICE_STATE_TO_CONNECT:
                     SetOutputText("Callback:ToConnect\n");
                     break;
-                case (int)DeviceState.DEVICE_STATE_DefaultDeviceTypeChange:
+                case DeviceState.DEVICE_STATE_DefaultDeviceTypeChange:
                     SetOutputText("Callback:DefaultDeviceTypeChange\n");
                     break;
-                case (int)DeviceState.DEVICE_STATE_OK:
+                case DeviceState.DEVICE_STATE_OK:
                     SetOutputText("Callback:Connected\n");
                     break;
-                case (int)DeviceState.DEVICE_STATE_OFF:
+                case DeviceState.DEVICE_STATE_OFF:
                     SetOutputText("Callback:Disconnected\n");
                     break;
-                case (int)DeviceState.DEVICE_STATE_ERROR:
+                case DeviceState.DEVICE_STATE_ERROR:
                     SetOutputText("Callback:ConnectionFailed\n");
                     break;
-                case (int)DeviceState.DEVICE_STATE_TRANS_DATA:
+                case DeviceState.DEVICE_STATE_TRANS_DATA:
                     SetOutputText("Callback:TransactionData\n");
                     displayCardData(cardData);
                     break;
-                case (int)DeviceState.DEVICE_STATE_IN:
+                case DeviceState.DEVICE_STATE_IN:
                     // The bytes are hex-encoded so binary traffic stays readable in a text box.
                     SetOutputTextLog(" IN: " + Common.getHexStringFromBytes(data));
                     break;
-                case (int)DeviceState.DEVICE_STATE_OUT:
+                case DeviceState.DEVICE_STATE_OUT:
                     SetOutputTextLog(" OUT: " + Common.getHexStringFromBytes(data));
                     break;
-                case (int)DeviceState.DEVICE_STATE_CMD_TIMEOUT:
+                case DeviceState.DEVICE_STATE_CMD_TIMEOUT:
                     SetOutputText("Command Timeout\n");
                     break;
-                case (int)DeviceState.DEVICE_STATE_UserInterfaceRequest:
+                case DeviceState.DEVICE_STATE_UserInterfaceRequest:
                     // Only data[0] is read. It is treated as a flag set, so one request can list
                     // several actions. Each test needs every bit of that flag to be set. A null or
                     // empty payload prints nothing.
@@ -165,22 +164,22 @@ namespace KioskIII_Simple_Demo
                         SetOutputText(debug.ToString() + "\n");
                     }
                     break;
-                case (int)DeviceState.DEVICE_STATE_MSRDecodeError:
+                case DeviceState.DEVICE_STATE_MSRDecodeError:
                     SetOutputText("Callback:MSRDecodeError\n");
                     break;
-                case (int)DeviceState.DEVICE_STATE_SwipeTimeout:
+                case DeviceState.DEVICE_STATE_SwipeTimeout:
                     SetOutputText("Callback:SwipeTimeout\n");
                     break;
-                case (int)DeviceState.DEVICE_STATE_TransactionCancelled:
+                case DeviceState.DEVICE_STATE_TransactionCancelled:
                     SetOutputText("Callback:TransactionCancelled\n");
                     break;
-                case (int)DeviceState.DEVICE_STATE_DeviceTimeout:
+                case DeviceState.DEVICE_STATE_DeviceTimeout:
                     SetOutputText("Callback:DeviceTimeout\n");
                     break;
-                case (int)DeviceState.DEVICE_STATE_TransactionFailed:
+                case DeviceState.DEVICE_STATE_TransactionFailed:
                     SetOutputText("Callback:TransactionFailed\n");
                     break;
-                case (int)DeviceState.DEVICE_STATE_EMVCALLBACK:
+                case DeviceState.DEVICE_STATE_EMVCALLBACK:
                     SetOutputText("Callback:EMVCallback\n");
                     break;
             }
@@ -198,9 +197,9 @@ namespace KioskIII_Simple_Demo
             if (cardData.Event == EVENT_TRANSACTION_DATA_Types.EVENT_TRANSACTION_DATA_Event_OK)
             {
                 SetOutputText("Data received: (Length [" + cardData.msr_rawData.Length + "])\n" +
-                    String.Concat(cardData.msr_rawData.ToArray().Select(b => b.ToString("X2")).ToArray()) + "\r\n");
+                    String.Concat(cardData.msr_rawData.Select(b => b.ToString("X2")).ToArray()) + "\r\n");
                 Debug.WriteLine("Data received: (Length [" + cardData.msr_rawData.Length + "])\n" +
-                    String.Concat(cardData.msr_rawData.ToArray().Select(b => b.ToString("X2")).ToArray()));
+                    String.Concat(cardData.msr_rawData.Select(b => b.ToString("X2")).ToArray()));
             }
 
 
@@ -367,8 +366,6 @@ namespace KioskIII_Simple_Demo
             // The whole report goes out in one call, so the UI thread is invoked once per event.
             // An empty report still appends a blank line.
             SetOutputText(data);
-
-            return;
         }
 
         /// <summary>
@@ -378,7 +375,7 @@ namespace KioskIII_Simple_Demo
         private string tlvToValues(byte[] tlv)
         {
             string values = "";
-            Dictionary<string, string> tlvDict = (Common.processTLVUnencrypted(tlv, false));
+            Dictionary<string, string> tlvDict = Common.processTLVUnencrypted(tlv, false);
             foreach (KeyValuePair<string, string> kvp in tlvDict)
             {
                 values += kvp.Key + ": " + kvp.Value + "\r\n";
