@@ -42,11 +42,11 @@ namespace RKIWeb
             {
                 var formData = "{\"username\":\"" + username;
 
-                int isNGA = 0;
+                bool isNGA = false;
                 string domainName = "keyhost-a.example";
                 string hostName = "www";
                 string servicePath = "/RKIService/api/RKI";
-                if (isNGA != 0)
+                if (isNGA)
                 {
                     hostName = "rki";
                     domainName = "keyhost-b.example";
@@ -92,7 +92,7 @@ namespace RKIWeb
             }
             catch (WebException web_ex)
             {
-                responseText = web_ex.Message.ToString();
+                responseText = web_ex.Message;
                 if (web_ex.Status == WebExceptionStatus.ProtocolError)
                 {
                     using (var reader = new StreamReader(web_ex.Response.GetResponseStream()))
@@ -164,11 +164,11 @@ namespace RKIWeb
             }
             catch (WebException web_ex)
             {
-                responseText = web_ex.Message.ToString();
+                responseText = web_ex.Message;
                 string newresp = "";
                 if (responseText == "The remote name could not be resolved: 'keyhost-d.example'")
                 {
-                    responseText = serviceURL + "-" + web_ex.Message.ToString();
+                    responseText = serviceURL + "-" + web_ex.Message;
                     return false;
                 }
 
@@ -245,11 +245,11 @@ namespace RKIWeb
             }
             catch (WebException web_ex)
             {
-                responseText = web_ex.Message.ToString();
+                responseText = web_ex.Message;
                 string newresp = "";
                 if (responseText == "The remote name could not be resolved: 'keyhost-d.example'")
                 {
-                    responseText = serviceURL + "-" + web_ex.Message.ToString();
+                    responseText = serviceURL + "-" + web_ex.Message;
                     return false;
                 }
 
@@ -298,7 +298,7 @@ namespace RKIWeb
             }
             catch (WebException web_ex)
             {
-                responseText = web_ex.Message.ToString();
+                responseText = web_ex.Message;
                 string newresp = "";
                 if (responseText == "The remote name could not be resolved: 'keyhost-d.example'" + serviceURL + "\",\"CEK\":\"" + postData)
                 {
@@ -365,7 +365,7 @@ namespace RKIWeb
             }
             catch (WebException web_ex)
             {
-                responseText = web_ex.Message.ToString();
+                responseText = web_ex.Message;
                 if (web_ex.Status == WebExceptionStatus.ProtocolError)
                 {
                     using (var reader = new StreamReader(web_ex.Response.GetResponseStream()))
@@ -406,7 +406,7 @@ namespace RKIWeb
             }
             catch (WebException web_ex)
             {
-                responseText = web_ex.Message.ToString();
+                responseText = web_ex.Message;
                 if (web_ex.Status == WebExceptionStatus.ProtocolError)
                 {
                     using (var reader = new StreamReader(web_ex.Response.GetResponseStream()))
@@ -422,12 +422,10 @@ namespace RKIWeb
         public static bool ProcessRKICALE(bool isTest, string serialnum, byte[] certCSK,
                             ref string rkmsBB, ref string strOutputLog)
         {
-            RKIUtility.RKI rki = new RKIUtility.RKI();
             IDTechSDK.RETURN_CODE err;
             string cmdString = "FFFD03";
             string cmdStringData = "";
             string cmdStringData2 = "";
-            byte[] bRecievedData;
             string postData = "";
             byte[] SendData = null;
             string postResponse = "";
@@ -436,9 +434,7 @@ namespace RKIWeb
 
             int len;
 
-            string strCSK = Common.getHexStringFromBytes(certCSK);
-            string theStrupper = strCSK.ToUpper();
-            string stringCSK = theStrupper;
+            string stringCSK = Common.getHexStringFromBytes(certCSK).ToUpper();
 
             postData = "{\"FT\":\"3\",\"SN\":\"" + serialnum + stringCSK;
 
@@ -462,8 +458,7 @@ namespace RKIWeb
             cmdStringData2 = postResponse.Substring(3, 2);
             cmdStringData = postResponse.Substring(5, postResponse.Length - 7);
 
-            bRecievedData = Common.getByteArray(cmdStringData);
-            SendData = bRecievedData;
+            SendData = Common.getByteArray(cmdStringData);
             int delay = 0;
 
             byte[] g_RecvData = null;
@@ -520,8 +515,7 @@ namespace RKIWeb
             cmdStringData2 = postResponse.Substring(3, 2);
             cmdStringData = postResponse.Substring(5, postResponse.Length - 7);
 
-            bRecievedData = Common.getByteArray(cmdStringData);
-            SendData = bRecievedData;
+            SendData = Common.getByteArray(cmdStringData);
             err = IDT_Device.SharedController.device_sendVivoCommandP2_ext(
                     Common.getByteArray("61")[0], Common.getByteArray("07")[0],
                     SendData, ref g_RecvData, delay, false, "");
@@ -547,10 +541,9 @@ namespace RKIWeb
             }
 
             SendData = Common.getByteArray(cmdStringData);
-            byte[] dataTemp = null;
             err = IDT_Device.SharedController.device_sendVivoCommandP2_ext(
                     Common.getByteArray("61")[0], Common.getByteArray("0D")[0],
-                    dataTemp, ref g_RecvData, delay, false, "");
+                    null, ref g_RecvData, delay, false, "");
             if (err != RETURN_CODE.IDTECH_SUCCESS)
             {
                 strOutputLog += "ERROR: " + String.Format("0x{0:X2}", (ushort)err) + "\r\n";
@@ -585,12 +578,10 @@ namespace RKIWeb
         public static bool ProcessRKICALE2(bool isTest, string serialnum, byte[] certCSK, byte[] certCEK,
                             ref string rkmsBB, ref string strOutputLog)
         {
-            RKIUtility.RKI rki = new RKIUtility.RKI();
             IDTechSDK.RETURN_CODE err;
             string cmdString = "FFFD03";
             string cmdStringData = "";
             string cmdStringData2 = "";
-            byte[] bRecievedData;
             string postData = "";
             byte[] SendData = null;
             string postResponse = "";
@@ -598,15 +589,11 @@ namespace RKIWeb
             strOutputLog = "";
 
             int len;
-            string strCSK = Common.getHexStringFromBytes(certCSK);
-            string theStrupper = strCSK.ToUpper();
-            string stringCSK = theStrupper;
+            string stringCSK = Common.getHexStringFromBytes(certCSK).ToUpper();
             string stringCEK = "";
             if (certCEK.Length > 1)
             {
-                string strCEK = Common.getHexStringFromBytes(certCEK);
-                string theStrupper2 = strCEK.ToUpper();
-                stringCEK = theStrupper2;
+                stringCEK = Common.getHexStringFromBytes(certCEK).ToUpper();
             }
 
             postData = "{\"FT\":\"3\",\"SN\":\"" + serialnum + stringCSK + "\",\"CEK\":\"" + stringCEK;
@@ -631,8 +618,7 @@ namespace RKIWeb
             cmdStringData2 = postResponse.Substring(3, 2);
             cmdStringData = postResponse.Substring(5, postResponse.Length - 7);
 
-            bRecievedData = Common.getByteArray(cmdStringData);
-            SendData = bRecievedData;
+            SendData = Common.getByteArray(cmdStringData);
             int delay = 10;
 
             byte[] g_RecvData = null;
@@ -690,8 +676,7 @@ namespace RKIWeb
             cmdStringData2 = postResponse.Substring(3, 2);
             cmdStringData = postResponse.Substring(5, postResponse.Length - 7);
 
-            bRecievedData = Common.getByteArray(cmdStringData);
-            SendData = bRecievedData;
+            SendData = Common.getByteArray(cmdStringData);
             err = IDT_Device.SharedController.device_sendVivoCommandP2_ext(
                     Common.getByteArray("61")[0], Common.getByteArray("07")[0],
                     SendData, ref g_RecvData, delay, false, "");
@@ -717,10 +702,9 @@ namespace RKIWeb
             }
 
             SendData = Common.getByteArray(cmdStringData);
-            byte[] dataTemp = null;
             err = IDT_Device.SharedController.device_sendVivoCommandP2_ext(
                     Common.getByteArray("61")[0], Common.getByteArray("0D")[0],
-                    dataTemp, ref g_RecvData, delay, false, "");
+                    null, ref g_RecvData, delay, false, "");
             if (err != RETURN_CODE.IDTECH_SUCCESS)
             {
                 strOutputLog += "ERROR: " + String.Format("0x{0:X2}", (ushort)err) + "\r\n";
@@ -760,12 +744,12 @@ namespace RKIWeb
             string stringCSK = Common.getHexStringFromBytes(certCSK).ToUpper();
 
             IDTechSDK.RETURN_CODE err = RETURN_CODE.DEVICE_RESPONSE_INVALID;
-            if ((int)prottype == (int)IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG)
+            if (prottype == IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG)
             {
                 // TestCert, MFG, serialnum, stringCSK, ref rkmsBB, out
                 err = ProcessRKI_IDG(isTest, false, serialnum, stringCSK, ref rkmsBB, ref strOutputLog);
             }
-            else if ((int)prottype == (int)IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA)
+            else if (prottype == IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA)
             {
                 // TestCert, MFG, serialnum, stringCSK, ref rkmsBB, out
                 err = ProcessRKI_NGA(isTest, false, serialnum, stringCSK, ref rkmsBB, ref strOutputLog);
@@ -797,7 +781,7 @@ namespace RKIWeb
             }
 
             IDTechSDK.RETURN_CODE err = RETURN_CODE.DEVICE_RESPONSE_INVALID;
-            if ((int)prottype == (int)IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG)
+            if (prottype == IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG)
             {
                 // Test, MFG, serialnum, stringCSK, ref rkmsBB, out
                 if (string.IsNullOrEmpty(stringCEK))
@@ -805,7 +789,7 @@ namespace RKIWeb
                 else
                     err = ProcessRKI_IDG2(isTest, isMFG, serialnum, stringCSK, stringCEK, ref rkmsBB, ref strOutputLog);
             }
-            else if ((int)prottype == (int)IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA)
+            else if (prottype == IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA)
             {
                 // TestCert, MFG, serialnum, stringCSK, ref rkmsBB, out
                 err = ProcessRKI_NGA(isTest, isMFG, serialnum, stringCSK, ref rkmsBB, ref strOutputLog);
@@ -838,7 +822,7 @@ namespace RKIWeb
             }
 
             IDTechSDK.RETURN_CODE err = RETURN_CODE.DEVICE_RESPONSE_INVALID;
-            if ((int)prottype == (int)IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG)
+            if (prottype == IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG)
             {
                 // Test, MFG, serialnum, stringCSK, ref rkmsBB, out
                 if (string.IsNullOrEmpty(stringCEK))
@@ -846,7 +830,7 @@ namespace RKIWeb
                 else
                     err = ProcessRKI_IDG2_URL(isTest, isMFG, serialnum, stringCSK, stringCEK, ref rkmsBB, ref strOutputLog, ref webURL);
             }
-            else if ((int)prottype == (int)IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA)
+            else if (prottype == IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA)
             {
                 // TestCert, MFG, serialnum, stringCSK, ref rkmsBB, out
                 err = ProcessRKI_NGA(isTest, isMFG, serialnum, stringCSK, ref rkmsBB, ref strOutputLog);
@@ -883,12 +867,12 @@ namespace RKIWeb
             string stringCSK = Common.getHexStringFromBytes(certCSK).ToUpper();
 
             IDTechSDK.RETURN_CODE err = RETURN_CODE.DEVICE_RESPONSE_INVALID;
-            if ((int)prottype == (int)IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG)
+            if (prottype == IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG)
             {
                 // TestCert, MFG, serialnum, stringCSK, ref rkmsBB, out
                 err = ProcessRKI_IDG(isTest, true, serialnum, stringCSK, ref rkmsBB, ref strOutputLog);
             }
-            else if ((int)prottype == (int)IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA)
+            else if (prottype == IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA)
             {
                 // TestCert, MFG, serialnum, stringCSK, ref rkmsBB, out
                 err = ProcessRKI_NGA(isTest, true, serialnum, stringCSK, ref rkmsBB, ref strOutputLog);
@@ -922,12 +906,12 @@ namespace RKIWeb
             string stringCSK = Common.getHexStringFromBytes(certCSK).ToUpper();
 
             IDTechSDK.RETURN_CODE err = RETURN_CODE.DEVICE_RESPONSE_INVALID;
-            if ((int)prottype == (int)IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG)
+            if (prottype == IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG)
             {
                 // TestCert, MFG, serialnum, stringCSK, ref rkmsBB, out
                 err = ProcessRKI_IDG_URL(isTest, true, serialnum, stringCSK, ref rkmsBB, ref strOutputLog, ref webURL);
             }
-            else if ((int)prottype == (int)IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA)
+            else if (prottype == IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA)
             {
                 // TestCert, MFG, serialnum, stringCSK, ref rkmsBB, out
                 err = ProcessRKI_NGA(isTest, true, serialnum, stringCSK, ref rkmsBB, ref strOutputLog);
@@ -970,7 +954,7 @@ namespace RKIWeb
 
             string webUrl = string.Empty;
             IDTechSDK.RETURN_CODE err = RETURN_CODE.DEVICE_RESPONSE_INVALID;
-            if ((int)prottype == (int)IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG)
+            if (prottype == IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG)
             {
                 if (string.IsNullOrEmpty(stringCEK))
                     // TestCert, MFG, serialnum, stringCSK, ref rkmsBB, out
@@ -979,7 +963,7 @@ namespace RKIWeb
                     // TestCert, MFG, serialnum, stringCSK, stringCEK,  ref rkmsBB, out
                     err = ProcessRKI_IDG2_URL(isTest, true, serialnum, stringCSK, stringCEK, ref rkmsBB, ref strOutputLog, ref webUrl);
             }
-            else if ((int)prottype == (int)IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA)
+            else if (prottype == IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA)
             {
                 // TestCert, MFG, serialnum, stringCSK, ref rkmsBB, out
                 if (stringCEK.Length < 256)
@@ -1024,7 +1008,7 @@ namespace RKIWeb
 
             webURL = string.Empty;
             IDTechSDK.RETURN_CODE err = RETURN_CODE.DEVICE_RESPONSE_INVALID;
-            if ((int)prottype == (int)IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG)
+            if (prottype == IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG)
             {
                 if (string.IsNullOrEmpty(stringCEK))
                     // TestCert, MFG, serialnum, stringCSK, ref rkmsBB, out
@@ -1033,7 +1017,7 @@ namespace RKIWeb
                     // TestCert, MFG, serialnum, stringCSK, stringCEK,  ref rkmsBB, out
                     err = ProcessRKI_IDG2_URL(isTest, true, serialnum, stringCSK, stringCEK, ref rkmsBB, ref strOutputLog, ref webURL);
             }
-            else if ((int)prottype == (int)IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA)
+            else if (prottype == IDTechSDK.DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA)
             {
                 // TestCert, MFG, serialnum, stringCSK, ref rkmsBB, out
                 if (stringCEK.Length < 256)
@@ -1308,7 +1292,6 @@ namespace RKIWeb
                     }
                 }
 
-                RKIUtility.RKI rki = new RKIUtility.RKI();
 
                 Common.pause(2000);
                 cmdString = "FFFAFFFA";
@@ -1330,14 +1313,12 @@ namespace RKIWeb
                     }
                 }
 
-                if (err != 0)
+                if (err != RETURN_CODE.IDTECH_SUCCESS)
                 {
                     strOutputLog = strOutputLog + "[IDT_DeviceRKI] " + String.Format("0x{0:X2}", (ushort)err) + "-" + IDTechSDK.errorCode.getErrorString(err) + "\r\n";
                     return false;
                 }
-                string response = Common.getHexStringFromBytes(g_RecvData);
-                string theStrupper = response.ToUpper();
-                cmdString = theStrupper;
+                cmdString = Common.getHexStringFromBytes(g_RecvData).ToUpper();
                 if (cmdString.Length < 6)
                 {
                     strOutputLog += "ERROR: Device Response too short.\r\n";
@@ -1363,9 +1344,7 @@ namespace RKIWeb
                     return false;
                 }
                 strOutputLog = strOutputLog + "Server uploadFirstPartSend\r\n";
-                string sinFront = postResponse.Substring(13, postResponse.Length - 15);
-                string theStrupper2 = sinFront.ToUpper();
-                postResponse = theStrupper2;
+                postResponse = postResponse.Substring(13, postResponse.Length - 15).ToUpper();
                 now = 10;
                 cmdString = "46" + postResponse;
                 err = IDT_Device.SharedController.device_sendDataCommand_ext(cmdString, next2, ref g_RecvData, now, false, "");
@@ -1384,15 +1363,13 @@ namespace RKIWeb
                     }
                 }
 
-                if (err != 0)
+                if (err != RETURN_CODE.IDTECH_SUCCESS)
                 {
                     strOutputLog = strOutputLog + "[IDT_DeviceRKI] " + String.Format("0x{0:X2}", (ushort)err) + "-" + IDTechSDK.errorCode.getErrorString(err) + "\r\n";
                     return false;
                 }
 
-                response = Common.getHexStringFromBytes(g_RecvData);
-                string theStrupper3 = response.ToUpper();
-                cmdString = theStrupper3;
+                cmdString = Common.getHexStringFromBytes(g_RecvData).ToUpper();
                 strOutputLog = strOutputLog + "Command 6121 Passed.\r\n";
 
                 postResponse = "";
@@ -1414,10 +1391,9 @@ namespace RKIWeb
                     return false;
                 }
                 strOutputLog = strOutputLog + "Server uploadFirstPartSendReceive\r\n";
-                sinFront = postResponse.Substring(13, postResponse.Length - 15);
-                string theStrupper4 = sinFront.ToUpper();
+                postResponse = postResponse.Substring(13, postResponse.Length - 15).ToUpper();
                 now = 10;
-                cmdString = "46" + theStrupper4;
+                cmdString = "46" + postResponse;
                 err = IDT_Device.SharedController.device_sendDataCommand_ext(cmdString, next2, ref g_RecvData, now, false, "");
                 if (g_RecvData != null && g_RecvData.Length != 0 && g_RecvData[0] == 0x7F)
                 {
@@ -1434,7 +1410,7 @@ namespace RKIWeb
                     }
                 }
 
-                if (err != 0)
+                if (err != RETURN_CODE.IDTECH_SUCCESS)
                 {
                     strOutputLog = strOutputLog + "[IDT_DeviceRKI] " + String.Format("0x{0:X2}", (ushort)err) + "-" + IDTechSDK.errorCode.getErrorString(err) + "\r\n";
                     return false;
@@ -1457,14 +1433,14 @@ namespace RKIWeb
                 }
                 catch (Exception ex)
                 {
-                    strOutputLog = strOutputLog + ex.Message.ToString();
+                    strOutputLog = strOutputLog + ex.Message;
                 }
 
                 return retVal;
             }
             catch (Exception ex1)
             {
-                strOutputLog = strOutputLog + ex1.Message.ToString();
+                strOutputLog = strOutputLog + ex1.Message;
             }
             return retVal;
         }//ProcessRKI_Legacy
@@ -1493,15 +1469,13 @@ namespace RKIWeb
                 IDTechSDK.IDTechComm.calcNextITP = false;
                 IDTechSDK.IDTechComm.calcNextNGA = false;
                 err = IDT_Device.SharedController.device_sendDataCommand_ext(cmdString, false, ref g_RecvData, now, false, "");
-                if (err != 0)
+                if (err != RETURN_CODE.IDTECH_SUCCESS)
                 {
                     strOutputLog = strOutputLog + "[IDT_DeviceRKI] " + String.Format("0x{0:X2}", (ushort)err) + "-" + IDTechSDK.errorCode.getErrorString(err) + "\r\n";
                     return retVal;
                 }
 
-                string response = Common.getHexStringFromBytes(g_RecvData);
-                string theStrupper = response.ToUpper();
-                cmdString = theStrupper;
+                cmdString = Common.getHexStringFromBytes(g_RecvData).ToUpper();
 
                 if (cmdString.Length < 6)
                 {
@@ -1533,13 +1507,12 @@ namespace RKIWeb
                 strOutputLog = strOutputLog + "Server uploadFirstPartSend\r\n";
                 strOutputLog = strOutputLog + "Server Pass\r\n";
                 strOutputLog = strOutputLog + postResponse + "\r\n";
-                string sinFront = postResponse.Substring(13, postResponse.Length - 15);
-                postResponse = sinFront.ToUpper();
+                postResponse = postResponse.Substring(13, postResponse.Length - 15).ToUpper();
                 return true;
             }
             catch (Exception ex1)
             {
-                strOutputLog = strOutputLog + ex1.Message.ToString();
+                strOutputLog = strOutputLog + ex1.Message;
             }
             return retVal;
         }//ProcessRKILegacySecureMag
@@ -1648,12 +1621,10 @@ namespace RKIWeb
              ref string rkmsBB, ref string strOutputLog
             )
         {
-            RKIUtility.RKI rki = new RKIUtility.RKI();
             IDTechSDK.RETURN_CODE err;
             string cmdString = "FFFD03";
             string cmdStringData = "";
             string cmdStringData2 = "";
-            byte[] bRecievedData;
             string postData = "";
             string postData2 = "";
             byte[] SendData = null;
@@ -1694,8 +1665,7 @@ namespace RKIWeb
             cmdStringData = postResponse.Substring(5, postResponse.Length - 8);
 
 
-            bRecievedData = Common.getByteArray(cmdStringData);
-            SendData = bRecievedData;
+            SendData = Common.getByteArray(cmdStringData);
             int delay = 0;
 
             byte[] g_RecvData = null;
@@ -1759,8 +1729,7 @@ namespace RKIWeb
             cmdStringData = postResponse.Substring(5, postResponse.Length - 8);
 
 
-            bRecievedData = Common.getByteArray(cmdStringData);
-            SendData = bRecievedData;
+            SendData = Common.getByteArray(cmdStringData);
             err = IDT_Device.SharedController.device_sendVivoCommandP2_ext(
                     Common.getByteArray("61")[0], Common.getByteArray("07")[0],
                     SendData, ref g_RecvData, delay, false, "");
@@ -1785,10 +1754,9 @@ namespace RKIWeb
             }
 
             SendData = Common.getByteArray(cmdStringData);
-            byte[] dataTemp = null;
             err = IDT_Device.SharedController.device_sendVivoCommandP2_ext(
                     Common.getByteArray("61")[0], Common.getByteArray("0D")[0],
-                    dataTemp, ref g_RecvData, delay, false, "");
+                    null, ref g_RecvData, delay, false, "");
             if (err == RETURN_CODE.IDTECH_SUCCESS)
             {
                 strOutputLog += "Command 610D Passed.\r\n";
@@ -1835,12 +1803,10 @@ namespace RKIWeb
              ref string rkmsBB, ref string strOutputLog, ref string webURL
             )
         {
-            RKIUtility.RKI rki = new RKIUtility.RKI();
             IDTechSDK.RETURN_CODE err;
             string cmdString = "FFFD03";
             string cmdStringData = "";
             string cmdStringData2 = "";
-            byte[] bRecievedData;
             string postData = "";
             string postData2 = "";
             byte[] SendData = null;
@@ -1882,8 +1848,7 @@ namespace RKIWeb
             cmdStringData = postResponse.Substring(5, postResponse.Length - 8);
 
 
-            bRecievedData = Common.getByteArray(cmdStringData);
-            SendData = bRecievedData;
+            SendData = Common.getByteArray(cmdStringData);
             int delay = 0;
 
             byte[] g_RecvData = null;
@@ -1946,8 +1911,7 @@ namespace RKIWeb
             cmdStringData = postResponse.Substring(5, postResponse.Length - 8);
 
 
-            bRecievedData = Common.getByteArray(cmdStringData);
-            SendData = bRecievedData;
+            SendData = Common.getByteArray(cmdStringData);
             err = IDT_Device.SharedController.device_sendVivoCommandP2_ext(
                     Common.getByteArray("61")[0], Common.getByteArray("07")[0],
                     SendData, ref g_RecvData, delay, false, "");
@@ -1972,10 +1936,9 @@ namespace RKIWeb
             }
 
             SendData = Common.getByteArray(cmdStringData);
-            byte[] dataTemp = null;
             err = IDT_Device.SharedController.device_sendVivoCommandP2_ext(
                     Common.getByteArray("61")[0], Common.getByteArray("0D")[0],
-                    dataTemp, ref g_RecvData, delay, false, "");
+                    null, ref g_RecvData, delay, false, "");
             if (err == RETURN_CODE.IDTECH_SUCCESS)
             {
                 strOutputLog += "Command 610D Passed." + "\r\n";
@@ -2025,12 +1988,10 @@ namespace RKIWeb
              ref string rkmsBB, ref string strOutputLog
             )
         {
-            RKIUtility.RKI rki = new RKIUtility.RKI();
             IDTechSDK.RETURN_CODE err;
             string cmdString = "FFFD03";
             string cmdStringData = "";
             string cmdStringData2 = "";
-            byte[] bRecievedData;
             string postData = "";
             string postData2 = "";
             byte[] SendData = null;
@@ -2071,8 +2032,7 @@ namespace RKIWeb
             cmdStringData2 = postResponse.Substring(3, 2);
             cmdStringData = postResponse.Substring(5, postResponse.Length - 8);
 
-            bRecievedData = Common.getByteArray(cmdStringData);
-            SendData = bRecievedData;
+            SendData = Common.getByteArray(cmdStringData);
             int delay = 0;
             byte[] g_RecvData = null;
             err = IDT_Device.SharedController.device_sendVivoCommandP2_ext(
@@ -2134,8 +2094,7 @@ namespace RKIWeb
             cmdStringData2 = postResponse.Substring(3, 2);
             cmdStringData = postResponse.Substring(5, postResponse.Length - 8);
 
-            bRecievedData = Common.getByteArray(cmdStringData);
-            SendData = bRecievedData;
+            SendData = Common.getByteArray(cmdStringData);
             err = IDT_Device.SharedController.device_sendVivoCommandP2_ext(
                     Common.getByteArray("61")[0], Common.getByteArray("07")[0],
                     SendData, ref g_RecvData, delay, false, "");
@@ -2160,10 +2119,9 @@ namespace RKIWeb
             }
 
             SendData = Common.getByteArray(cmdStringData);
-            byte[] dataTemp = null;
             err = IDT_Device.SharedController.device_sendVivoCommandP2_ext(
                     Common.getByteArray("61")[0], Common.getByteArray("0D")[0],
-                    dataTemp, ref g_RecvData, delay, false, "");
+                    null, ref g_RecvData, delay, false, "");
             if (err == RETURN_CODE.IDTECH_SUCCESS)
             {
                 strOutputLog += "Command 610D Passed." + "\r\n";
@@ -2213,12 +2171,10 @@ namespace RKIWeb
                      ref string rkmsBB, ref string strOutputLog, ref string webURL
             )
         {
-            RKIUtility.RKI rki = new RKIUtility.RKI();
             IDTechSDK.RETURN_CODE err;
             string cmdString = "FFFD03";
             string cmdStringData = "";
             string cmdStringData2 = "";
-            byte[] bRecievedData;
             string postData = "";
             string postData2 = "";
             byte[] SendData = null;
@@ -2259,8 +2215,7 @@ namespace RKIWeb
             cmdStringData2 = postResponse.Substring(3, 2);
             cmdStringData = postResponse.Substring(5, postResponse.Length - 8);
 
-            bRecievedData = Common.getByteArray(cmdStringData);
-            SendData = bRecievedData;
+            SendData = Common.getByteArray(cmdStringData);
             int delay = 0;
             byte[] g_RecvData = null;
             err = IDT_Device.SharedController.device_sendVivoCommandP2_ext(
@@ -2322,8 +2277,7 @@ namespace RKIWeb
             cmdStringData2 = postResponse.Substring(3, 2);
             cmdStringData = postResponse.Substring(5, postResponse.Length - 8);
 
-            bRecievedData = Common.getByteArray(cmdStringData);
-            SendData = bRecievedData;
+            SendData = Common.getByteArray(cmdStringData);
             err = IDT_Device.SharedController.device_sendVivoCommandP2_ext(
                     Common.getByteArray("61")[0], Common.getByteArray("07")[0],
                     SendData, ref g_RecvData, delay, false, "");
@@ -2348,10 +2302,9 @@ namespace RKIWeb
             }
 
             SendData = Common.getByteArray(cmdStringData);
-            byte[] dataTemp = null;
             err = IDT_Device.SharedController.device_sendVivoCommandP2_ext(
                     Common.getByteArray("61")[0], Common.getByteArray("0D")[0],
-                    dataTemp, ref g_RecvData, delay, false, "");
+                    null, ref g_RecvData, delay, false, "");
             if (err == RETURN_CODE.IDTECH_SUCCESS)
             {
                 strOutputLog += "Command 610D Passed." + "\r\n";
@@ -2445,7 +2398,6 @@ namespace RKIWeb
             }
             else
             {
-                stringData2 = Common.getHexStringFromBytes(SendData).ToUpper();
                 err = IDTechSDK.IDTechComm.sendCommand(SendData, ref recvData, false, timeout, "");
                 if (err == RETURN_CODE.IDTECH_SUCCESS && recvData.Length > 0 && recvData[0] == 0x7F)
                 {
@@ -2529,7 +2481,7 @@ namespace RKIWeb
                 return RETURN_CODE.COMMAND_FAILED;
             }
 
-            if (loadResponse.Length != 0 && loadResponse[0].ToString() == "0")
+            if (loadResponse.Length != 0 && loadResponse[0] == 0)
             {
                 keyLoaded = true;
             }
@@ -2601,7 +2553,6 @@ namespace RKIWeb
         private static RETURN_CODE ProcessRKI_NGA2(bool isTest, bool isMfg, string serialnum, string stringCSK, string stringCEK,
              ref string rkmsBB, ref string strOutputLog)
         {
-            RKIUtility.RKI rki = new RKIUtility.RKI();
             IDTechSDK.RETURN_CODE err;
             string cmdString = "FFFD03";
             string postResponse = "";
@@ -2716,7 +2667,7 @@ namespace RKIWeb
                 return RETURN_CODE.COMMAND_FAILED;
             }
 
-            if (loadResponse.Length != 0 && loadResponse[0].ToString() == "0")
+            if (loadResponse.Length != 0 && loadResponse[0] == 0)
             {
                 keyLoaded = true;
             }
