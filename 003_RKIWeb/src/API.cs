@@ -269,13 +269,13 @@ namespace RKIWeb
         // Function to Validate all the certificates supported and process the ones that match what is on the device.
         static bool ProcessRKI_LegacyAPI(bool isTest, string postData, ref string responseText)
         {
-            string urlIP = "keyhost-a.example";
+            string domainName = "keyhost-a.example";
             string serviceURL = "https://keyhost-a.example/RKIService/api/RKI";
             try
             {
                 if (isTest)
                 {
-                    serviceURL = "https://" + urlIP + "/RKIService/api/RKI";
+                    serviceURL = "https://" + domainName + "/RKIService/api/RKI";
                 }
 
                 var request = (HttpWebRequest)WebRequest.Create(serviceURL);
@@ -320,31 +320,31 @@ namespace RKIWeb
         }
 
         // Function to post cert stuff to RKI or CALE server compare.
-        static bool ProcessSymmetricRKI(bool isTest, string postData, ref string postIP, ref string responseText)
+        static bool ProcessSymmetricRKI(bool isTest, string postData, ref string postURL, ref string responseText)
         {
             string serviceURL = "";
             try
             {
                 bool useDefaultHost = true;
-                string urlIP = "keyhost-a.example";
+                string domainName = "keyhost-a.example";
                 string hostName = "www";
                 if (!isTest)
                 {
                     hostName = "www";
-                    urlIP = "keyhost-d.example";
+                    domainName = "keyhost-d.example";
                 }
 
                 if (useDefaultHost)
                 {
                     hostName = "rki";
-                    urlIP = "keyhost-a.example";
+                    domainName = "keyhost-a.example";
                 }
 
-                serviceURL = "https://" + hostName + "." + urlIP + "/RKIService/api/RKI";
+                serviceURL = "https://" + hostName + "." + domainName + "/RKIService/api/RKI";
                 if (!isTest && !useDefaultHost)
                     serviceURL = "https://keyhost-d.example/RKIService/api/RKI";
 
-                postIP = serviceURL;
+                postURL = serviceURL;
                 var request = (HttpWebRequest)WebRequest.Create(serviceURL);
                 request.ContentType = "application/json";
                 request.Method = "POST";
@@ -1041,7 +1041,7 @@ namespace RKIWeb
             )
         {
             bool retVal = false;
-            string postIP = "";
+            string postURL = "";
             strOutputLog = "";
             string stringData = "";
             string RandFFFA = "";
@@ -1063,8 +1063,8 @@ namespace RKIWeb
                 postData = "{\"FT\":\"3\",\"SN\":\"" + serialnum + RandFFFA + KSID;
             }
 
-            retVal = ProcessSymmetricRKI(isTest, postData, ref postIP, ref stringData);
-            strOutputLog = "URL: " + postIP + "\r\n" + strOutputLog + "\r\n";
+            retVal = ProcessSymmetricRKI(isTest, postData, ref postURL, ref stringData);
+            strOutputLog = "URL: " + postURL + "\r\n" + strOutputLog + "\r\n";
 
             if (!retVal || String.IsNullOrEmpty(stringData))
             {
@@ -1092,7 +1092,7 @@ namespace RKIWeb
             stringData = "";
             postData = "{\"FT\":\"5\",\"SN\":\"" + serialnum + RandFFFA;
 
-            retVal = ProcessSymmetricRKI(isTest, postData, ref postIP, ref stringData);
+            retVal = ProcessSymmetricRKI(isTest, postData, ref postURL, ref stringData);
             if (!retVal || String.IsNullOrEmpty(stringData))
             {
                 strOutputLog += stringData + "\r\n";
@@ -1120,7 +1120,7 @@ namespace RKIWeb
             stringData = "";
             postData = "{\"FT\":\"7\",\"SN\":\"" + serialnum + RandFFFA;
 
-            retVal = ProcessSymmetricRKI(isTest, postData, ref postIP, ref stringData);
+            retVal = ProcessSymmetricRKI(isTest, postData, ref postURL, ref stringData);
             if (!retVal || String.IsNullOrEmpty(stringData))
             {
                 strOutputLog += stringData + "\r\n";
@@ -1142,7 +1142,7 @@ namespace RKIWeb
             )
         {
             bool retVal = false;
-            string postIP = "";
+            string postURL = "";
             strOutputLog = "";
             string stringData = "";
             string RandFFFA = "";
@@ -1164,8 +1164,8 @@ namespace RKIWeb
                 postData = "{\"FT\":\"3\",\"SN\":\"" + serialnum + RandFFFA + KSID;
             }
 
-            retVal = ProcessSymmetricRKI(isTest, postData, ref postIP, ref stringData);
-            strOutputLog = "URL: " + postIP + "\r\n" + strOutputLog + "\r\n";
+            retVal = ProcessSymmetricRKI(isTest, postData, ref postURL, ref stringData);
+            strOutputLog = "URL: " + postURL + "\r\n" + strOutputLog + "\r\n";
 
             if (!retVal || String.IsNullOrEmpty(stringData))
             {
@@ -1193,7 +1193,7 @@ namespace RKIWeb
             stringData = "";
             postData = "{\"FT\":\"5\",\"SN\":\"" + serialnum + RandFFFA;
 
-            retVal = ProcessSymmetricRKI(isTest, postData, ref postIP, ref stringData);
+            retVal = ProcessSymmetricRKI(isTest, postData, ref postURL, ref stringData);
             if (!retVal || String.IsNullOrEmpty(stringData))
             {
                 strOutputLog += stringData + "\r\n";
@@ -1221,7 +1221,7 @@ namespace RKIWeb
             stringData = "";
             postData = "{\"FT\":\"7\",\"SN\":\"" + serialnum + RandFFFA;
 
-            retVal = ProcessSymmetricRKI(isTest, postData, ref postIP, ref stringData);
+            retVal = ProcessSymmetricRKI(isTest, postData, ref postURL, ref stringData);
             if (!retVal || String.IsNullOrEmpty(stringData))
             {
                 strOutputLog += stringData + "\r\n";
@@ -1253,40 +1253,40 @@ namespace RKIWeb
                 string postData = "";
                 string cmdString;
                 RETURN_CODE err;
-                bool next2 = false;
+                bool calcNext = false;
                 IDTechSDK.IDTechComm.calcNextITP = false;
                 IDTechSDK.IDTechComm.calcNextNGA = false;
-                int now = 0;
+                int timeout = 0;
 
                 IDT_DEVICE_Types device_type = IDT_Device.getDeviceType();
                 if (protType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP3300)
                 {
-                    next2 = true;
+                    calcNext = true;
                     if (device_type == IDT_DEVICE_Types.IDT_DEVICE_AUGUSTAS)
                     {
                         IDTechSDK.IDTechComm.calcNextITP = false;
-                        IDTechSDK.IDTechComm.calcNextNGA = next2;
+                        IDTechSDK.IDTechComm.calcNextNGA = calcNext;
                     }
                     if (device_type == IDT_DEVICE_Types.IDT_DEVICE_HYDRAC)
                     {
                         IDTechSDK.IDTechComm.calcNextITP = false;
-                        IDTechSDK.IDTechComm.calcNextNGA = next2;
+                        IDTechSDK.IDTechComm.calcNextNGA = calcNext;
                     }
                 }
                 else
                 {
                     if (IDT_DEVICE_Types.IDT_DEVICE_VP300 != device_type)
                     {
-                        next2 = false;
-                        now = 1;
+                        calcNext = false;
+                        timeout = 1;
                         IDTechSDK.IDTechComm.calcNextITP = false;
-                        IDTechSDK.IDTechComm.calcNextNGA = next2;
+                        IDTechSDK.IDTechComm.calcNextNGA = calcNext;
                     }
 
                     if (IDT_DEVICE_Types.IDT_DEVICE_AUGUSTAS == device_type)
                     {
-                        next2 = false;
-                        now = 2;
+                        calcNext = false;
+                        timeout = 2;
                         IDTechSDK.IDTechComm.calcNextITP = false;
                         IDTechSDK.IDTechComm.calcNextNGA = false;
                     }
@@ -1296,8 +1296,8 @@ namespace RKIWeb
                 Common.pause(2000);
                 cmdString = "FFFAFFFA";
                 byte[] g_RecvData = new byte[1024];
-                now = 10;
-                err = IDT_Device.SharedController.device_sendDataCommand_ext(cmdString, next2, ref g_RecvData, now, false, "");
+                timeout = 10;
+                err = IDT_Device.SharedController.device_sendDataCommand_ext(cmdString, calcNext, ref g_RecvData, timeout, false, "");
                 if (g_RecvData != null && g_RecvData.Length != 0 && g_RecvData[0] == 0x7F)
                 {
                     if (g_RecvData.Length == 1)
@@ -1345,9 +1345,9 @@ namespace RKIWeb
                 }
                 strOutputLog = strOutputLog + "Server uploadFirstPartSend\r\n";
                 postResponse = postResponse.Substring(13, postResponse.Length - 15).ToUpper();
-                now = 10;
+                timeout = 10;
                 cmdString = "46" + postResponse;
-                err = IDT_Device.SharedController.device_sendDataCommand_ext(cmdString, next2, ref g_RecvData, now, false, "");
+                err = IDT_Device.SharedController.device_sendDataCommand_ext(cmdString, calcNext, ref g_RecvData, timeout, false, "");
                 if (g_RecvData != null && g_RecvData.Length != 0 && g_RecvData[0] == 0x7F)
                 {
                     if (g_RecvData.Length == 1)
@@ -1392,9 +1392,9 @@ namespace RKIWeb
                 }
                 strOutputLog = strOutputLog + "Server uploadFirstPartSendReceive\r\n";
                 postResponse = postResponse.Substring(13, postResponse.Length - 15).ToUpper();
-                now = 10;
+                timeout = 10;
                 cmdString = "46" + postResponse;
-                err = IDT_Device.SharedController.device_sendDataCommand_ext(cmdString, next2, ref g_RecvData, now, false, "");
+                err = IDT_Device.SharedController.device_sendDataCommand_ext(cmdString, calcNext, ref g_RecvData, timeout, false, "");
                 if (g_RecvData != null && g_RecvData.Length != 0 && g_RecvData[0] == 0x7F)
                 {
                     if (g_RecvData.Length == 1)
@@ -1461,14 +1461,14 @@ namespace RKIWeb
                 RETURN_CODE err;
                 IDTechSDK.IDTechComm.calcNextITP = false;
                 IDTechSDK.IDTechComm.calcNextNGA = false;
-                int now = 2;
+                int timeout = 2;
 
                 IDT_Device.getDeviceType();
                 cmdString = "FFFAFFFA";
                 byte[] g_RecvData = new byte[1024];
                 IDTechSDK.IDTechComm.calcNextITP = false;
                 IDTechSDK.IDTechComm.calcNextNGA = false;
-                err = IDT_Device.SharedController.device_sendDataCommand_ext(cmdString, false, ref g_RecvData, now, false, "");
+                err = IDT_Device.SharedController.device_sendDataCommand_ext(cmdString, false, ref g_RecvData, timeout, false, "");
                 if (err != RETURN_CODE.IDTECH_SUCCESS)
                 {
                     strOutputLog = strOutputLog + "[IDT_DeviceRKI] " + String.Format("0x{0:X2}", (ushort)err) + "-" + IDTechSDK.errorCode.getErrorString(err) + "\r\n";
@@ -1650,13 +1650,12 @@ namespace RKIWeb
 
             len = 13;
             cmdStringData2 = "";
-            string postResponse2 = "";
+            string serverMessage = "";
             if (isMfg)
             {
-                string stransf = postResponse.Substring(len, 4);
-                int numtran = int.Parse(stransf);
-                postResponse2 = postResponse.Substring(len + 4, numtran);
-                len = len + numtran + 4;
+                int messageLength = int.Parse(postResponse.Substring(len, 4));
+                serverMessage = postResponse.Substring(len + 4, messageLength);
+                len = len + messageLength + 4;
             }
             strOutputLog += "Message from server\r\n";
 
@@ -1681,7 +1680,7 @@ namespace RKIWeb
             strOutputLog += "Command 6103 Passed.\r\n";
             if (isMfg)
             {
-                strOutputLog += "Server message: " + postResponse2 + "\r\n";
+                strOutputLog += "Server message: " + serverMessage + "\r\n";
             }
 
             cmdStringData = "";
@@ -1833,13 +1832,12 @@ namespace RKIWeb
 
             len = 13;
             cmdStringData2 = "";
-            string postResponse2 = "";
+            string serverMessage = "";
             if (isMfg)
             {
-                string stransf = postResponse.Substring(len, 4);
-                int numtran = int.Parse(stransf);
-                postResponse2 = postResponse.Substring(len + 4, numtran);
-                len = len + numtran + 4;
+                int messageLength = int.Parse(postResponse.Substring(len, 4));
+                serverMessage = postResponse.Substring(len + 4, messageLength);
+                len = len + messageLength + 4;
             }
             strOutputLog += "Message from server\r\n";
 
@@ -1863,7 +1861,7 @@ namespace RKIWeb
             strOutputLog += "Command 6103 Passed." + "\r\n";
             if (isMfg)
             {
-                strOutputLog += "Server message: " + postResponse2 + "\r\n";
+                strOutputLog += "Server message: " + serverMessage + "\r\n";
             }
 
             cmdStringData = "";
@@ -2018,13 +2016,12 @@ namespace RKIWeb
 
             len = 13;
             cmdStringData2 = "";
-            string postResponse2 = "";
+            string serverMessage = "";
             if (isMfg)
             {
-                string stransf = postResponse.Substring(len, 4);
-                int numtran = int.Parse(stransf);
-                postResponse2 = postResponse.Substring(len + 4, numtran);
-                len = len + numtran + 4;
+                int messageLength = int.Parse(postResponse.Substring(len, 4));
+                serverMessage = postResponse.Substring(len + 4, messageLength);
+                len = len + messageLength + 4;
             }
             strOutputLog += "Message from server\r\n";
 
@@ -2046,7 +2043,7 @@ namespace RKIWeb
             strOutputLog += "Command 6103 Passed." + "\r\n";
             if (isMfg)
             {
-                strOutputLog += "Server message: " + postResponse2 + "\r\n";
+                strOutputLog += "Server message: " + serverMessage + "\r\n";
             }
 
             cmdStringData = "";
@@ -2201,13 +2198,12 @@ namespace RKIWeb
 
             len = 13;
             cmdStringData2 = "";
-            string postResponse2 = "";
+            string serverMessage = "";
             if (isMfg)
             {
-                string stransf = postResponse.Substring(len, 4);
-                int numtran = int.Parse(stransf);
-                postResponse2 = postResponse.Substring(len + 4, numtran);
-                len = len + numtran + 4;
+                int messageLength = int.Parse(postResponse.Substring(len, 4));
+                serverMessage = postResponse.Substring(len + 4, messageLength);
+                len = len + messageLength + 4;
             }
             strOutputLog += "Message from server\r\n";
 
@@ -2229,7 +2225,7 @@ namespace RKIWeb
             strOutputLog += "Command 6103 Passed." + "\r\n";
             if (isMfg)
             {
-                strOutputLog += "Server message: " + postResponse2 + "\r\n";
+                strOutputLog += "Server message: " + serverMessage + "\r\n";
             }
 
             cmdStringData = "";
