@@ -31,27 +31,27 @@ namespace KioskIII_ctls
                 }
                 else
                 {
-                    int count = 0;
+                    int offset = 0;
                     if (result.Length >= 8)
                     {
                         // A byte of 8 or 32 at index 6 shifts the status and length fields six
                         // bytes further on; every index below adds this offset.
                         if (result[6] == 8 || result[6] == 32)
                         {
-                            count = 6;
+                            offset = 6;
                         }
                     }
                     // The status byte comes just before the two length bytes.
-                    if (result[1 + count] != 0)
+                    if (result[1 + offset] != 0)
                     {
-                        return IDTechSDK.Common.getIDGError(result[count], result[1 + count]);
+                        return IDTechSDK.Common.getIDGError(result[offset], result[1 + offset]);
                     }
                     else
                     {
                         // Length is little-endian, low byte first: 0x10 then 0x01 gives 16 + 1*256
                         // = 272 bytes, copied from offset 4 (or 10 when shifted).
-                        tlv = new byte[result[2 + count] + result[3 + count] * 256];
-                        Array.Copy(result, 4 + count, tlv, 0, tlv.Length);
+                        tlv = new byte[result[2 + offset] + result[3 + offset] * 256];
+                        Array.Copy(result, 4 + offset, tlv, 0, tlv.Length);
                         return r;
                     }
                 }
