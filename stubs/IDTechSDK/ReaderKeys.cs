@@ -91,7 +91,8 @@ namespace IDTechSDK
         /// <summary>The key as the reader keeps it: with key_fault=verify its first byte is damaged.</summary>
         string Kept(string key)
         {
-            return Setting("key_fault", "") == "verify" ? "00" + key.Substring(2) : key;
+            if (Setting("key_fault", "") != "verify") return key;
+            return (key.StartsWith("00") ? "FF" : "00") + key.Substring(2);
         }
 
         byte[] Verify(string slot)
