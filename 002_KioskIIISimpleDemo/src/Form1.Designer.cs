@@ -147,6 +147,7 @@ namespace KioskIII_Simple_Demo
             this.Controls.Add(this.tbCOMPort);
             this.Name = "Form1";
             this.Text = "Kiosk III";
+            this.Shown += new System.EventHandler(this.Form1_Shown);
             this.ResumeLayout(false);
             this.PerformLayout();
 

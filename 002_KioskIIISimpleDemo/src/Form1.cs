@@ -21,9 +21,16 @@ namespace KioskIII_Simple_Demo
         public Form1()
         {
             InitializeComponent();
-            // Registered after InitializeComponent because the callback writes to tbOutput and
-            // logOutput, which must already exist. Callbacks may come from a non-UI thread, which
-            // is why the output helpers check InvokeRequired.
+        }
+
+        /// <summary>
+        /// The callback is registered once the form is shown, when the form, tbOutput and logOutput
+        /// have their window handles. Callbacks may come from a non-UI thread, and the output
+        /// helpers hand them to this thread only once InvokeRequired sees those handles; before
+        /// that, a callback would write to the text boxes while this thread creates them.
+        /// </summary>
+        private void Form1_Shown(object sender, EventArgs e)
+        {
             IDT_KioskIII.setCallback(MessageCallBack);
         }
 
