@@ -13,11 +13,16 @@ namespace Security.Tests
     {
         public Form Form;
 
+        /// <summary>Events come in order, so once a marker event has come, none is left for the form.</summary>
         public void Dispose()
         {
-            IDTechComm.callback = null;
-            for (DateTime end = DateTime.Now.AddMilliseconds(300); DateTime.Now < end; System.Threading.Thread.Sleep(10))
+            var marker = new byte[0];
+            var drained = new System.Threading.ManualResetEventSlim();
+            IDTechComm.callback = (type, state, data, card, emv, rc) => { if (data == marker) drained.Set(); };
+            IDTechComm.Raise(DeviceState.DEVICE_STATE_IN, marker);
+            for (DateTime end = DateTime.Now.AddSeconds(10); !drained.Wait(10) && DateTime.Now < end; )
                 Application.DoEvents();
+            IDTechComm.callback = null;
             Form.Dispose();
         }
     }
