@@ -20,8 +20,7 @@ namespace Security.Tests
             var drained = new System.Threading.ManualResetEventSlim();
             IDTechComm.callback = (type, state, data, card, emv, rc) => { if (data == marker) drained.Set(); };
             IDTechComm.Raise(DeviceState.DEVICE_STATE_IN, marker);
-            for (DateTime end = DateTime.Now.AddSeconds(10); !drained.Wait(10) && DateTime.Now < end; )
-                Application.DoEvents();
+            Reader.PumpUntil(() => drained.IsSet);
             IDTechComm.callback = null;
             Form.Dispose();
         }
@@ -67,13 +66,15 @@ namespace Security.Tests
         /// <summary>Pumps the form's messages until the box holds the text, or fails after ten seconds.</summary>
         public static void WaitFor(this Form form, string box, string text, int count = 1)
         {
-            DateTime end = DateTime.Now.AddSeconds(10);
-            while (Occurrences(form.Text(box), text) < count && DateTime.Now < end)
-            {
-                Application.DoEvents();
-                System.Threading.Thread.Sleep(10);
-            }
+            PumpUntil(() => Occurrences(form.Text(box), text) >= count);
             Assert.True(Occurrences(form.Text(box), text) >= count, box + " lacks '" + text + "':\n" + form.Text(box));
+        }
+
+        /// <summary>Pumps the UI thread's messages until done holds, for at most ten seconds.</summary>
+        public static void PumpUntil(Func<bool> done)
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(10); !done() && DateTime.Now < end; System.Threading.Thread.Sleep(10))
+                Application.DoEvents();
         }
 
         static int Occurrences(string all, string part)
